@@ -1,0 +1,8 @@
+using System;
+
+namespace Welnovel.Services
+{
+    internal class HttpPostAttribute : Attribute
+    {
+    }
+}
