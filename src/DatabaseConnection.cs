@@ -1,11 +1,12 @@
 using System;
+using System.Configuration;
 
 namespace Welnovel
 {
     public static class DatabaseConnection
     {
-        public const string ApiBaseUrl = "https://webapi.example/api/";
-        public const string TallyUrl = "http://localhost:9000";
+        public static readonly string ApiBaseUrl = ConfigurationManager.AppSettings["ApiBaseUrl"] ?? "https://webapi.example/api/";
+        public static readonly string TallyUrl = ConfigurationManager.AppSettings["TallyUrl"] ?? "http://localhost:9000";
 
         public static string Url(string relativePath)
         {

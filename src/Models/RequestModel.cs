@@ -229,21 +229,6 @@ namespace Welnovel.Models
         public string tmonth { get; set; }
     }
 
-    // ============================================
-    // SYNC VIEW MODEL
-    // ============================================
-    public class SyncViewModel
-    {
-        /// <summary>
-        /// The only nullable id in this group, so a sync record can be sent without a client.
-        /// </summary>
-        public long? clientmasterid { get; set; }
-        public string synctype { get; set; }
-        public string versionnumber { get; set; }
-        public string remark { get; set; }
-        public string sysconfig { get; set; }
-        public string textfile { get; set; }
-    }
 
     // ============================================
     // TALLY COMPANY INFO
@@ -258,10 +243,13 @@ namespace Welnovel.Models
         public string Pincode { get; set; }
         public string Phone { get; set; }
         public string Mobile { get; set; }
+        public string FaxNumber { get; set; }
+        public string CompanyNumber { get; set; }
         public string Email { get; set; }
         public string Website { get; set; }
         public string Pan { get; set; }
         public string Gstin { get; set; }
+        public string Cin { get; set; }
         public string CurrencySymbol { get; set; }
         public string FormalName { get; set; }
 

@@ -21,13 +21,13 @@ namespace Welnovel.Services
         /// One static client with the default timeout, shared by all instances.
         /// </summary>
         private static readonly HttpClient _httpClient = new HttpClient();
-        private const string BaseUrl = "https://webapi.portal.example/api/";
+        private static readonly string BaseUrl = DatabaseConnection.ApiBaseUrl;
 
         public async Task<bool> CheckCompanyClientLimitAsync(int companyMasterId)
         {
             try
             {
-                string url = "https://webapi.portal.example/api/Company/CheckCompanyClientLimit/";
+                string url = BaseUrl + "Company/CheckCompanyClientLimit/";
                 var content = new StringContent(JsonConvert.SerializeObject(new { companymasterid = companyMasterId }), Encoding.UTF8, "application/json");
                 var response = await _httpClient.PostAsync(url, content);
                 var result = await response.Content.ReadAsStringAsync();
@@ -48,7 +48,7 @@ namespace Welnovel.Services
         {
             try
             {
-                string url = "https://webapi.portal.example/api/Client/LoadClientNameByCompanyId/"; 
+                string url = BaseUrl + "Client/LoadClientNameByCompanyId/"; 
                 var content = new StringContent(JsonConvert.SerializeObject(new { companymasterid = companyMasterId }), Encoding.UTF8, "application/json");
                 var response = await _httpClient.PostAsync(url, content);
                 var result = await response.Content.ReadAsStringAsync();

@@ -17,9 +17,9 @@ namespace Welnovel.Services
     public class DocumentRequestService
     {
         private static readonly HttpClient _httpClient = new HttpClient();
-        private const string BaseUrl = "https://webapi.service.example/api/";
+        private static readonly string BaseUrl = DatabaseConnection.ApiBaseUrl;
         private const string RunKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-        private const string TallyUrl = "http://localhost:9000";   // adjust port if needed
+        private static readonly string TallyUrl = DatabaseConnection.TallyUrl;
 
         private static readonly string TallyReportsFolder = System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

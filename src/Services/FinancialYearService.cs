@@ -13,9 +13,9 @@ namespace Welnovel.Services
         private readonly HttpClient _httpClient;
         private readonly string _baseUrl;
 
-        public FinancialYearService(string baseApiUrl = "https://webapi.service.example/api/")
+        public FinancialYearService(string baseApiUrl = null)
         {
-            _baseUrl = baseApiUrl;
+            _baseUrl = baseApiUrl ?? DatabaseConnection.ApiBaseUrl;
             _httpClient = new HttpClient();
             _httpClient.Timeout = TimeSpan.FromSeconds(30);
         }

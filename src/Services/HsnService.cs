@@ -17,7 +17,7 @@ namespace Welnovel.Services
 {
     public class HsnService
     {
-        private const string TallyUrl = "http://localhost:9000";   // Adjust port if needed
+        private static readonly string TallyUrl = DatabaseConnection.TallyUrl;
 
         /// <summary>
         /// Fetches the complete StockItem master from Tally and returns a dictionary mapping StockItemName -> StockItemMasterModel.

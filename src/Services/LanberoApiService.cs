@@ -15,13 +15,13 @@ using System.Threading.Tasks;
 
 namespace Welnovel.Services
 {
-    public class LanberoApiService
+    public partial class LanberoApiService
     {
         /// <summary>
         /// This public field is read on every call, so changing it redirects all later requests; it
         /// ends with a slash, so the action paths are appended without one.
         /// </summary>
-        public string baseurl = "https://webapi.example/api/";
+        public string baseurl = DatabaseConnection.ApiBaseUrl;
 
         public async Task<bool> CreateNewBalancesheetAsync(BalanceSheetData model)
         {

@@ -17,8 +17,8 @@ namespace Welnovel.Services
     /// </summary>
     public class TaxInvoiceService
     {
-        private const string TallyUrl = "http://localhost:9000";
-        private const string BaseUrl = "https://webapi.example/api";
+        private static readonly string TallyUrl = DatabaseConnection.TallyUrl;
+        private static readonly string BaseUrl = DatabaseConnection.ApiBaseUrl;
 
         // -------------------------
         // ===== POST Section ======

@@ -35,7 +35,7 @@ namespace Welnovel.Services
     /// </summary>
     public class WebSettingsService
     {
-        private const string BaseUrl = "https://webapi.portal.example/api/";
+        private static readonly string BaseUrl = DatabaseConnection.ApiBaseUrl;
         // Shared HttpClient + TLS 1.2.
         private static HttpClient CreateClient()
         {
