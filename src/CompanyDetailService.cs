@@ -803,7 +803,7 @@ namespace Welnovel
                 Country       = P(d, "COUNTRYNAME", "COUNTRY"),
                 Pincode       = P(d, "PINCODE", "PIN"),
                 Phone         = P(d, "PHONENUMBER", "LEDGERPHONE", "TELEPHONENUMBER", "PHONE"),
-                Mobile        = P(d, "MOBILENUMBER", "LEDGERMOBILE", "MOBILENUMBERS", "MOBILE"),
+                Mobile        = P(d, "MOBILENUMBER", "LEDGERMOBILE", "MOBILENUMBERS", "MOBILENUMBERS.LIST", "MOBILE"),
                 FaxNumber     = P(d, "FAXNUMBER", "FAX"),
                 CompanyNumber = P(d, "COMPANYNUMBER"),
                 Email         = P(d, "EMAIL", "EMAILID"),

@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
-# Builds the program and the tests, runs them under Mono and prints "N passed, N failed".
+# Starts the stand-ins the tests' App.config points at, builds the program and the tests, runs them under Mono and prints "N passed, N failed".
 set -euo pipefail
 cd "$(dirname "$0")/.."
+python3 stubs/tally.py 19000 & stubs=$!
+trap 'kill $stubs' EXIT
 dotnet build tests/Welnovel.Tests -c Debug -nologo -v q
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
