@@ -69,8 +69,10 @@ def web_settings(b):
 
 
 def pending_documents(b):
+    # A request is pending for each client of its Tally company until that client posts its URL.
     rows = [dict(r, clientmasterid=b.get("clientmasterid")) for r in DATA["documentrequests"]
-            if not r["iscomplete"] and r["tallyname"].lower() == (b.get("companyname") or "").lower()]
+            if b.get("clientmasterid") not in r.setdefault("completedfor", [])
+            and r["tallyname"].lower() == (b.get("companyname") or "").lower()]
     return ok({"table": rows})
 
 
@@ -78,7 +80,7 @@ def document_url(b):
     r = next((r for r in DATA["documentrequests"] if r["documentrequestid"] == b.get("documentrequestid")), None)
     if r is None or not b.get("documenturl"):
         return fail("Document request not found or no URL.", 404)
-    r.update(documenturl=b["documenturl"], iscomplete=True)
+    r.setdefault("completedfor", []).append(b.get("clientmasterid"))
     return ok(None, "Document URL saved.")
 
 
@@ -115,6 +117,8 @@ ROUTES = {
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
     def reply(self, code, obj):
         data = json.dumps(obj).encode("utf-8")
         self.send_response(code)

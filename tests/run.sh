@@ -4,6 +4,8 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 python3 stubs/tally.py 19000 & stubs=$!
 python3 stubs/backend.py 19080 & stubs="$stubs $!"
+python3 stubs/s3.py 19090 "$(mktemp -d)" & stubs="$stubs $!"
+export AWS_ENDPOINT_URL_S3=http://127.0.0.1:19090
 trap 'kill $stubs' EXIT
 dotnet build tests/Welnovel.Tests -c Debug -nologo -v q
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)

@@ -11,6 +11,8 @@ using Welnovel.Models;
 using MigraDoc.DocumentObjectModel;
 using MigraDoc.DocumentObjectModel.Tables;
 using MigraDoc.Rendering;
+using PdfSharp.Fonts;
+using PdfSharp.Snippets.Font;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -168,6 +170,8 @@ namespace Welnovel.Services
             footer.AddPageField();
 
             // RENDER
+            // Off Windows PDFsharp finds no fonts by itself; its failsafe resolver supplies them.
+            GlobalFontSettings.FontResolver ??= new FailsafeFontResolver();
             var renderer = new PdfDocumentRenderer { Document = doc };
             renderer.RenderDocument();
             renderer.PdfDocument.Save(outputPath);

@@ -15,6 +15,8 @@ using System.Text.RegularExpressions;
 using MigraDoc.DocumentObjectModel;
 using MigraDoc.DocumentObjectModel.Tables;
 using MigraDoc.Rendering;
+using PdfSharp.Fonts;
+using PdfSharp.Snippets.Font;
 
 namespace Welnovel.Services
 {
@@ -234,6 +236,8 @@ namespace Welnovel.Services
 
             // The line estimates only decide where the explicit page breaks fall. MigraDoc
             // measures the real text when it renders here.
+            // Off Windows PDFsharp finds no fonts by itself; its failsafe resolver supplies them.
+            GlobalFontSettings.FontResolver ??= new FailsafeFontResolver();
             PdfDocumentRenderer r = new PdfDocumentRenderer { Document = doc };
             r.RenderDocument();
             r.PdfDocument.Save(outputPath);

@@ -46,7 +46,7 @@ namespace Welnovel.Services
                         clientmasterid = inv.ClientMasterId.HasValue ? (long?)inv.ClientMasterId.Value : null,
                         invoiceno = inv.VoucherNumber,
                         financialyearid = inv.FinancialYearId.HasValue ? (long?)inv.FinancialYearId.Value : null,
-                        jsondocument = JsonConvert.SerializeObject(inv)
+                        jsondocument = InvoiceJson.Serialize(inv)
                     });
                 }
 
