@@ -8,6 +8,9 @@ using Welnovel.Models;
 using Welnovel.Services;
 using Xunit;
 
+// The program writes each request's PDF to one fixed file, so tests that sync run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Welnovel.Tests
 {
     // Runs against stubs/backend.py on the ApiBaseUrl of the tests' App.config, serving stubs/backend_data.json.
