@@ -114,10 +114,7 @@ namespace Welnovel.Tests
         [Fact]
         public async Task Company_details_sync_posts_the_tally_company_info_to_its_client()
         {
-            JObject created;
-            using (var auth = new AuthService(DatabaseConnection.ApiBaseUrl))
-                created = (JObject)(await auth.CreateCompanyAndUserAsync("asha@sunrisetraders.in", "Sunrise@2026", TallyJobsTests.Company, 7)).data;
-            int clientId = (int)created["clientmasterid"];
+            int clientId = await DocumentJobsTests.NewClientAsync();
             var year = new FinancialYearModel { financialyearid = 4, startdate = TallyJobsTests.YearStart, enddate = TallyJobsTests.YearEnd };
 
             await new CompanyDetailService().SyncAsync(clientId, TallyJobsTests.Company, year);

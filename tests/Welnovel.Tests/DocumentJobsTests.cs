@@ -16,7 +16,7 @@ namespace Welnovel.Tests
     {
         private static readonly DateTime From = TallyJobsTests.YearStart, To = TallyJobsTests.YearEnd;
 
-        private static async Task<int> NewClientAsync()
+        public static async Task<int> NewClientAsync()
         {
             using (var auth = new AuthService(DatabaseConnection.ApiBaseUrl))
                 return (int)((JObject)(await auth.CreateCompanyAndUserAsync("asha@sunrisetraders.in", "Sunrise@2026", TallyJobsTests.Company, 7)).data)["clientmasterid"];
