@@ -234,10 +234,10 @@ namespace Welnovel.Services
                 page++;
             }
 
-            // The line estimates only decide where the explicit page breaks fall. MigraDoc
-            // measures the real text when it renders here.
             // Off Windows PDFsharp finds no fonts by itself; its failsafe resolver supplies them.
             GlobalFontSettings.FontResolver ??= new FailsafeFontResolver();
+            // The line estimates only decide where the explicit page breaks fall. MigraDoc
+            // measures the real text when it renders here.
             PdfDocumentRenderer r = new PdfDocumentRenderer { Document = doc };
             r.RenderDocument();
             r.PdfDocument.Save(outputPath);
