@@ -4,7 +4,8 @@ Answers the export requests Welnovel sends (collections of Company, Ledger, Vouc
 StockItem objects, and a Data report built from FIELD/XMLTAG definitions) from the one company
 in a JSON data file. Objects are kept under Tally's tag names; a list of strings under X.LIST
 becomes <X.LIST><X>..</X></X.LIST>, a list of objects becomes repeated <X.LIST> elements, a key
-starting with @ becomes an attribute. Ledger balances are computed from the vouchers.
+starting with @ becomes an attribute. Ledger balances are computed from the vouchers that are
+not optional.
 Usage: python3 stubs/tally.py [port] [data.json]
 """
 import json, os, re, sys
@@ -43,11 +44,12 @@ def amount(x):
 
 
 def ledger_balance(ledger, upto, before=True):
-    """Opening balance plus every entry for the ledger dated before (or on) upto."""
+    """Opening balance plus every entry for the ledger dated before (or on) upto; optional vouchers
+    touch no balance."""
     total = amount(ledger.get("OPENINGBALANCE", 0))
     for v in DATA["vouchers"]:
         d = tally_date(v["DATE"])
-        if d >= upto if before else d > upto:
+        if (d >= upto if before else d > upto) or v.get("ISOPTIONAL") == "Yes":
             continue
         for e in v.get("ALLLEDGERENTRIES.LIST", []):
             if e["LEDGERNAME"].lower() == ledger["NAME"].lower():

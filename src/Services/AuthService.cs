@@ -108,10 +108,12 @@ namespace Welnovel.Services
         {
             try
             {
-                // The payload carries only the trade name and the master id, under lower-case JSON
-                // property names.
+                // The payload carries the user's credentials, the trade name and the master id,
+                // under lower-case JSON property names.
                 var requestPayload = new
                 {
+                    username = username,
+                    password = password,
                     tradename = tallyCompanyName,
                     companymasterid = companyMasterId
                 };

@@ -51,31 +51,44 @@ namespace Welnovel.Services
                     var tallyRequests = tableArray.ToObject<List<DocumentRequestModel>>() ??
                                         new List<DocumentRequestModel>();
 
+                    // A request that fails is logged and the rest still run; the first failure
+                    // is rethrown once all have been tried.
+                    Exception failed = null;
                     foreach (var doc in tallyRequests)
                     {
-                        var local = doc;
-
-                        local.documenturl =
-                            await CreateLedgerPdf(_request, doc);
-
-                        // push updated model to the document-url API
-                        if (!string.IsNullOrEmpty(doc.documenturl))
+                        try
                         {
-                            string documenturl =
-                                BaseUrl +
-                                "DocumentRequest/UpdateDocumentUrlById";
+                            var local = doc;
 
-                            var pdfUrlContent =
-                                new StringContent(
-                                    JsonConvert.SerializeObject(doc),
-                                    Encoding.UTF8,
-                                    "application/json");
+                            local.documenturl =
+                                await CreateLedgerPdf(_request, doc);
 
-                            await _httpClient.PostAsync(
-                                documenturl,
-                                pdfUrlContent);
+                            // push updated model to the document-url API
+                            if (!string.IsNullOrEmpty(doc.documenturl))
+                            {
+                                string documenturl =
+                                    BaseUrl +
+                                    "DocumentRequest/UpdateDocumentUrlById";
+
+                                var pdfUrlContent =
+                                    new StringContent(
+                                        JsonConvert.SerializeObject(doc),
+                                        Encoding.UTF8,
+                                        "application/json");
+
+                                using (var urlResponse = await _httpClient.PostAsync(
+                                    documenturl,
+                                    pdfUrlContent))
+                                    urlResponse.EnsureSuccessStatusCode();
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            LogService.Log($"LoadPendingDocumentRequest error for request {doc.documentrequestid}: {ex.Message}");
+                            failed = failed ?? ex;
                         }
                     }
+                    if (failed != null) throw failed;
                 }
             }
             catch (Exception ex)

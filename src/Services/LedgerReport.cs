@@ -44,9 +44,8 @@ namespace Welnovel.Services
 
             // Determine closing debit/credit sides
             bool closingIsDebit = closingBalance > 0;
-            // Only a strictly positive balance counts as debit; zero falls to the credit branch
-            // but adds nothing. For example, -250 gives closingIsDebit false and closingAmount
-            // 250.
+            // Only a strictly positive balance counts as debit. For example, -250 gives
+            // closingIsDebit false and closingAmount 250.
             decimal closingAmount = Math.Abs(closingBalance);
             // Only the magnitude is printed in the opening row, so -1,500 appears as 1,500.00.
             decimal absOpening = Math.Abs(openingBalance);
@@ -149,9 +148,9 @@ namespace Welnovel.Services
             cRow.Cells[5].AddParagraph(closingAmount.ToString("N2"));
             cRow.Cells[5].Format.Alignment = ParagraphAlignment.Right;
 
-            // Grand Total
-            decimal grandDebit = totalDebit + (closingIsDebit ? 0 : closingAmount);
-            decimal grandCredit = totalCredit + (closingIsDebit ? closingAmount : 0);
+            // Grand Total: each column adds the balance printed in it.
+            decimal grandDebit = totalDebit + absOpening;
+            decimal grandCredit = totalCredit + closingAmount;
 
             Row grTotal = table.AddRow();
             grTotal.Borders.Top.Width = 0.5;

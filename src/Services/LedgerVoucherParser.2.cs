@@ -48,7 +48,8 @@ namespace Welnovel.Services
                 var vchType = v.SelectSingleNode("VOUCHERTYPENAME")?.InnerText?.Trim() ?? "";
 
                 // Skip proforma and optional vouchers — they don't affect actual ledger balances
-                if (vchType.IndexOf("Perfoma", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                if (vchType.IndexOf("Proforma", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    vchType.IndexOf("Perfoma", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     vchType.IndexOf("Performa", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     vchType.IndexOf("Optional", StringComparison.OrdinalIgnoreCase) >= 0)
                     continue;

@@ -1,10 +1,10 @@
 /*
  * Turns voucher XML into register data for one chosen ledger, in two shapes. Parse gives flat rows
- * where the other legs land on the side opposite the chosen ledger's own sign. ParseVouchers gives
+ * where the other legs land on the side of the chosen ledger's own sign. ParseVouchers gives
  * one netted block per voucher with a breakup and an invoice value, and uses IsDebitEntry to pick
  * each leg's side. Both pass the text through TallyXml.Sanitize before loading, drop vouchers
- * whose type name contains Perfoma, Performa or Optional, and skip vouchers that never name the
- * ledger. RebuildWithExplodedRows instead walks a flat stream of DSPVCH cells, carrying date,
+ * whose type name contains Proforma, Perfoma, Performa or Optional, and skip vouchers that never
+ * name the ledger. RebuildWithExplodedRows instead walks a flat stream of DSPVCH cells, carrying date,
  * type, account and side from cell to cell, so those cells must arrive in report order.
  */
 using System;
@@ -38,7 +38,7 @@ namespace Welnovel.Services
 
     /// <summary>
     /// Converts the Tally voucher XML into rows for the register view, seen from
-    /// the selected ledger. Perfoma/Performa/Optional vouchers are skipped.
+    /// the selected ledger. Proforma/Perfoma/Performa/Optional vouchers are skipped.
     /// </summary>
     public static class LedgerVoucherParser
     {
@@ -76,7 +76,8 @@ namespace Welnovel.Services
                 string vchType = v.SelectSingleNode("VOUCHERTYPENAME")?.InnerText?.Trim() ?? "";
                 // This is a substring test, so any type name that merely contains one of these
                 // words is skipped as well.
-                if (vchType.IndexOf("Perfoma", StringComparison.OrdinalIgnoreCase) >= 0
+                if (vchType.IndexOf("Proforma", StringComparison.OrdinalIgnoreCase) >= 0
+                    || vchType.IndexOf("Perfoma", StringComparison.OrdinalIgnoreCase) >= 0
                     || vchType.IndexOf("Performa", StringComparison.OrdinalIgnoreCase) >= 0
                     || vchType.IndexOf("Optional", StringComparison.OrdinalIgnoreCase) >= 0)
                     continue;
@@ -106,8 +107,8 @@ namespace Welnovel.Services
                     {
                         found = true;
                         // A negative amount means the ledger was debited, and every other leg is
-                        // then shown as a credit. For example, Cash at -500 and Sales at 500 with
-                        // target Cash gives one row "Sales" with Credit 500. If the ledger appears
+                        // then shown as a debit. For example, Cash at -500 and Sales at 500 with
+                        // target Cash gives one row "Sales" with Debit 500. If the ledger appears
                         // on several legs, the last one's sign decides the whole voucher.
                         selectedIsDebit = amt < 0;
                     }
@@ -128,8 +129,8 @@ namespace Welnovel.Services
                         VchType = headerWritten ? null : vchType,
                         VoucherNumber = headerWritten ? null : vchNo,
                         Particulars = p.Item1,
-                        Debit = selectedIsDebit ? 0 : abs,
-                        Credit = selectedIsDebit ? abs : 0
+                        Debit = selectedIsDebit ? abs : 0,
+                        Credit = selectedIsDebit ? 0 : abs
                     });
                     // Only the first emitted row of each voucher carries date, type and number;
                     // later rows leave them null so the voucher reads as one block.
@@ -175,7 +176,8 @@ namespace Welnovel.Services
             foreach (XmlNode v in vouchers)
             {
                 string type = v.SelectSingleNode("VOUCHERTYPENAME")?.InnerText?.Trim() ?? "";
-                if (type.IndexOf("Perfoma", StringComparison.OrdinalIgnoreCase) >= 0
+                if (type.IndexOf("Proforma", StringComparison.OrdinalIgnoreCase) >= 0
+                    || type.IndexOf("Perfoma", StringComparison.OrdinalIgnoreCase) >= 0
                     || type.IndexOf("Performa", StringComparison.OrdinalIgnoreCase) >= 0
                     || type.IndexOf("Optional", StringComparison.OrdinalIgnoreCase) >= 0) continue;
 

@@ -68,9 +68,9 @@ namespace Welnovel.Services
             var sb = new StringBuilder();
             if (neg) sb.Append("Minus ");
             sb.Append(whole == 0 ? "Zero" : ConvertIndian(whole));
-            // The two decimals are read as one number, so 3.05 gives "Three Point Five" and 3.5
-            // gives "Three Point Fifty".
-            if (dec > 0) sb.Append(" Point ").Append(ConvertIndian(dec));
+            // The two decimals are read as one number, so 3.05 gives "Three Point Zero Five" and
+            // 3.5 gives "Three Point Fifty".
+            if (dec > 0) sb.Append(" Point ").Append(dec < 10 ? "Zero " : "").Append(ConvertIndian(dec));
             return sb.ToString();
         }
 

@@ -27,8 +27,8 @@ namespace Welnovel.Services
             try
             {
                 // The header is "[" plus a 23-character stamp plus "] " and the kind; a null body
-                // is written as "<empty>".
-                string entry = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] {kind}{Environment.NewLine}" + (body ?? "<empty>") + Environment.NewLine;
+                // is written as "<empty>". The stamp is invariant, as TryReadStamp parses it.
+                string entry = $"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)}] {kind}{Environment.NewLine}" + (body ?? "<empty>") + Environment.NewLine;
                 lock (_lock)
                 {
                     // The folder is created on every call, which does nothing when it already

@@ -246,7 +246,7 @@ namespace Welnovel.Services
                     contacts.Add(new
                     {
                         name = ledgerName,
-                        phone = contactName,
+                        contactname = contactName,
                         mobile = mobile,
                         landline = landline,
                         email = email
@@ -272,12 +272,11 @@ namespace Welnovel.Services
             // Null or empty input comes back unchanged, and the parse that follows then throws.
             if (string.IsNullOrEmpty(text)) return text;
 
-            // Keeps only XML 1.0 characters. Surrogate halves (0xD800 to 0xDFFF) fall outside
-            // every range, so characters beyond the BMP, such as emoji, are dropped along with
-            // 0xFFFE and 0xFFFF.
+            // Keeps only XML 1.0 characters, and surrogate halves (0xD800 to 0xDFFF), which pair
+            // into characters beyond the BMP, such as emoji; 0xFFFE and 0xFFFF are dropped.
             return new string(text.Where(c =>
                 (c == 0x9 || c == 0xA || c == 0xD) ||
-                (c >= 0x20 && c <= 0xD7FF) ||
+                (c >= 0x20 && c <= 0xD7FF) || char.IsSurrogate(c) ||
                 (c >= 0xE000 && c <= 0xFFFD)).ToArray());
         }
 

@@ -672,7 +672,7 @@ namespace Welnovel.Services
                          ?? GetInnerText(ledger, "TELEPHONENUMBER"),
                     Gstin = GetInnerText(ledger, "GSTREGISTRATIONNUMBER")
                          ?? GetInnerText(ledger, "PARTYGSTIN"),
-                    Pan = GetInnerText(ledger, "PANUMBER")
+                    Pan = GetInnerText(ledger, "PANNUMBER")
                          ?? GetInnerText(ledger, "INCOMETAXNUMBER")
                 });
             }
@@ -783,7 +783,7 @@ namespace Welnovel.Services
                 // ---- Tax ledger lines ----
                 // Do NOT rely on GstTaxClassification (Tally returns it blank).
                 // Identify tax ledger lines by name: contains IGST / CGST / SGST
-                // /CESS, is not the main Sales ledger, and not a bank/party line.
+                // / UTGST / CESS, is not the main Sales ledger, and not a bank/party line.
                 // -------------------------------------------------------
                 var ledgerLines = voucher.SelectNodes("ALLLEDGERENTRIES.LIST");
                 decimal taxTotal = 0m;
@@ -796,7 +796,7 @@ namespace Welnovel.Services
                         if (string.IsNullOrWhiteSpace(lname)) continue;
                         // Any ledger whose name contains "Sales" is skipped before the GST-word
                         // test runs. This applies even when the name also contains IGST, CGST,
-                        // SGST or CESS.
+                        // SGST, UTGST or CESS.
                         if (lname.IndexOf("Sales", StringComparison.OrdinalIgnoreCase) >= 0) continue;
 
                         string upper = lname.ToUpperInvariant();
@@ -817,16 +817,18 @@ namespace Welnovel.Services
                         if (lname.IndexOf("IGST", StringComparison.OrdinalIgnoreCase) >= 0 ||
                             lname.IndexOf("CGST", StringComparison.OrdinalIgnoreCase) >= 0 ||
                             lname.IndexOf("SGST", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                            lname.IndexOf("UTGST", StringComparison.OrdinalIgnoreCase) >= 0 ||
                             lname.IndexOf("CESS", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             taxTotal += amt;
 
                             // The order matters when a name contains several tax words: IGST is
-                            // checked before CGST, then SGST. A line that matched only on CESS
-                            // falls through to "CESS".
+                            // checked before CGST, then SGST, then UTGST. A line that matched only
+                            // on CESS falls through to "CESS".
                             string taxType = upper.Contains("IGST") ? "IGST"
                                 : upper.Contains("CGST") ? "CGST"
-                                : upper.Contains("SGST") ? "SGST" : "CESS";
+                                : upper.Contains("SGST") ? "SGST"
+                                : upper.Contains("UTGST") ? "UTGST" : "CESS";
 
                             // The rate is the first number in the ledger name. "Output CGST @2.5%"
                             // gives 2.5, "IGST 18%" gives 18, and a name with no digits gives an
@@ -869,8 +871,10 @@ namespace Welnovel.Services
                     }
                 }
 
-                // Grand total
-                invoice.TotalAmount = invoice.Subtotal + invoice.TotalTax + invoice.RoundOff;
+                // Grand total: the voucher's own amount, which also holds round-off and other
+                // ledgers; only a voucher without one gets the sum of its parts.
+                if (invoice.TotalAmount == 0m)
+                    invoice.TotalAmount = invoice.Subtotal + invoice.TotalTax + invoice.RoundOff;
                 invoice.Amount = invoice.TotalAmount;
 
                 invoices.Add(invoice);

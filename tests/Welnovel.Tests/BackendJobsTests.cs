@@ -44,6 +44,8 @@ namespace Welnovel.Tests
             Assert.True(await companies.CheckCompanyClientLimitAsync(7));
             using (var auth = new AuthService(DatabaseConnection.ApiBaseUrl))
                 Assert.True((await auth.CreateCompanyAndUserAsync("asha@sunrisetraders.in", "Sunrise@2026", "Lakeview Stores", 7)).status);
+            Assert.Contains(await Posted("Client/CreateNewClient"), b => (string)b["tradename"] == "Lakeview Stores"
+                && (string)b["username"] == "asha@sunrisetraders.in" && (string)b["password"] == "Sunrise@2026");
             Assert.Contains("Lakeview Stores", (await companies.LoadCompanyListAsync(7)).Select(c => c.tallyname));
             Assert.Equal(new[] { "Old Mill Traders" }, (await companies.LoadCompanyListAsync(8)).Select(c => c.tallyname));
         }

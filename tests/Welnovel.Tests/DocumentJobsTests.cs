@@ -41,6 +41,13 @@ namespace Welnovel.Tests
             Assert.Contains("Eleven Thousand Eight Hundred", (string)json["AmountInWords"]);
             Assert.Equal("27AABCS1234F1Z5", (string)json["Company"]["Gstin"]);
             Assert.False(await new TaxInvoiceService().CreateNewTallyInvoicesAsync(new List<TaxInvoiceResponse>()));
+
+            // A union-territory invoice: its UTGST is tax, and its total keeps the round-off.
+            var ut = (await TaxInvoiceService.GetAllTaxInvoicesAsync(TallyJobsTests.Company, new DateTime(2026, 3, 21), new DateTime(2026, 3, 31))).Single();
+            Assert.Equal(new[] { "CGST", "UTGST" }, ut.Taxes.Select(t => t.TaxType));
+            Assert.Equal(179.92m, ut.TotalTax);
+            Assert.Equal(1180m, ut.TotalAmount);
+            Assert.Equal("Three Point Zero Five", NumberToWordsConverter.ToWords(3.05m));
         }
 
         [Fact]
@@ -57,6 +64,11 @@ namespace Welnovel.Tests
             Assert.Equal("https://document-store.example/DocumentRequest/501.pdf", (string)update["documenturl"]);
             byte[] pdf = await new HttpClient().GetByteArrayAsync(Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL_S3") + "/document-store/DocumentRequest/501.pdf");
             Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
+
+            // Request 502 has no party and fails; 503 after it is still done, then the failure is raised.
+            var oldMill = new TallyRequestModel { companyname = "Old Mill Traders", clientmasterid = 1, financialyearid = 4 };
+            await Assert.ThrowsAsync<ArgumentNullException>(() => new DocumentRequestService().LoadPendingDocumentRequest(oldMill));
+            Assert.Contains(await BackendJobsTests.Posted("DocumentRequest/UpdateDocumentUrlById"), b => (int)b["documentrequestid"] == 503);
         }
 
         [Fact]
@@ -66,15 +78,27 @@ namespace Welnovel.Tests
             List<LedgerLine> lines = LedgerVoucherParser.Parse(xml, "Kiran Stores");
             var rows = lines.Where(l => l.Date != null).ToList();
             Assert.Equal(new[] { "S/001", "R/001" }, rows.Select(l => l.VoucherNumber));
-            // Seen from Kiran Stores: the sale's other ledger legs stand as credits, the receipt's bank leg as a debit.
+            // Seen from Kiran Stores: the sale's other ledger legs stand as debits, the receipt's bank leg as a credit;
+            // the proforma invoice is left out.
             Assert.Equal(new[] { ("CGST Output", 900m), ("SGST Output", 900m) },
-                lines.TakeWhile(l => l.VoucherNumber != "R/001").Select(l => (l.Particulars, l.Credit)));
-            Assert.Equal(("HDFC Bank", 10000m), (rows[1].Particulars, rows[1].Debit));
+                lines.TakeWhile(l => l.VoucherNumber != "R/001").Select(l => (l.Particulars, l.Debit)));
+            Assert.Equal(("HDFC Bank", 10000m), (rows[1].Particulars, rows[1].Credit));
             var balances = await DocumentRequestService.GetLedgerBalancesAsync(TallyJobsTests.Company, "Kiran Stores", From, To);
 
             string path = Path.Combine(Path.GetTempPath(), "welnovel-ledger-test.pdf");
-            LedgerReport.Generate(TallyJobsTests.Company, "12 Market Road", "Mumbai", "Kiran Stores", From, To, -balances.Opening, lines, -balances.Closing, path);
-            Assert.True(new FileInfo(path).Length > 1000);
+            string GrandTotal(decimal opening, List<LedgerLine> voucherLines, decimal closing)
+            {
+                LedgerReport.Generate(TallyJobsTests.Company, "12 Market Road", "Mumbai", "Kiran Stores", From, To, opening, voucherLines, closing, path);
+                var pdftotext = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"-layout {path} -")
+                    { RedirectStandardOutput = true, UseShellExecute = false });
+                var total = System.Text.RegularExpressions.Regex.Match(pdftotext.StandardOutput.ReadToEnd(), @"Grand Total\s+(\S+)\s+(\S+)");
+                return total.Groups[1].Value + " " + total.Groups[2].Value;
+            }
+            // Each column adds the balance printed in it: opening 7,360 and the sale's tax legs 1,800 (its sales ledger
+            // sits in the inventory entries) under Debit, the receipt 10,000 and the closing 9,160 under Credit, where a
+            // credit closing prints too.
+            Assert.Equal("9,160.00 19,160.00", GrandTotal(-balances.Opening, lines, -balances.Closing));
+            Assert.Equal("0.00 500.00", GrandTotal(0, new List<LedgerLine>(), -500));
 
             var view = await new DocumentRequestService().BuildLedgerViewModelAsync(new TallyRequestModel { companyname = TallyJobsTests.Company },
                 new DocumentRequestModel { partyname = "Kiran Stores", fromdate = From, todate = To }, 0, 9003, 4);

@@ -1,8 +1,11 @@
 using System;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Welnovel.Models;
+using Welnovel.Services;
 using Xunit;
 
 namespace Welnovel.Tests
@@ -17,7 +20,15 @@ namespace Welnovel.Tests
             WindowsFormsSynchronizationContext.AutoInstall = false;
             using (var form = new Form1())
             {
+                // An entry logged under a culture that writes "17.05" for "17:05" outlives the start's purge.
+                string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Welnovel", "Logs.txt");
+                if (File.Exists(log)) File.Delete(log);
+                var culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+                TallyLogService.Write("TEST", "kept by the purge");
                 form.Form1_Load(form, EventArgs.Empty);
+                CultureInfo.CurrentCulture = culture;
+                Assert.Contains("kept by the purge", File.ReadAllText(log));
                 form.txtUsername.Text = "asha@sunrisetraders.in";
                 form.txtPassword.Text = "sunrise";
                 await form.LoginAsync();

@@ -72,6 +72,7 @@ namespace Welnovel.Tests
                 .Replace("<TYPE>Voucher</TYPE><CHILDOF>Sales</CHILDOF><BELONGSTO>Yes</BELONGSTO>", "<TYPE>Ledger</TYPE>"));
             var kiran = JArray.Parse(tally.ParsePartyContacts(ledgersXml)).First(c => (string)c["name"] == "Kiran Stores");
             Assert.Equal("9833311122", (string)kiran["mobile"]);
+            Assert.Equal("Kiran Shah", (string)kiran["contactname"]);
 
             string flow = "<ENVELOPE><DSPPERIOD>202604</DSPPERIOD><DSPACCINFO><DSPDRAMT><DSPDRAMTA>-150.50</DSPDRAMTA></DSPDRAMT>"
                         + "<DSPCRAMT><DSPCRAMTA>20</DSPCRAMTA></DSPCRAMT></DSPACCINFO><DSPPERIOD>202605</DSPPERIOD></ENVELOPE>";
