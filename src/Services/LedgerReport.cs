@@ -1,7 +1,7 @@
 /*
  * Builds a one-section A4 MigraDoc document for a ledger account statement and renders it to a PDF
  * file at outputPath. Generate first sums the voucher debits and credits and works out the closing
- * balance's side and magnitude. It then adds a centred header that repeats on each page, a
+ * balance's magnitude. It then adds a centred header that repeats on each page, a
  * six-column table and a page-number footer, and finally renders and saves the file. The table
  * holds a heading row, an opening balance row, one row per voucher, a transaction total, the
  * closing balance and a grand total. The three classes after it only hold data, with their list
@@ -42,10 +42,7 @@ namespace Welnovel.Services
             decimal totalDebit = voucherLines.Sum(l => l.Debit);
             decimal totalCredit = voucherLines.Sum(l => l.Credit);
 
-            // Determine closing debit/credit sides
-            bool closingIsDebit = closingBalance > 0;
-            // Only a strictly positive balance counts as debit. For example, -250 gives
-            // closingIsDebit false and closingAmount 250.
+            // Only the magnitude is printed in the closing row, so -250 appears as 250.00.
             decimal closingAmount = Math.Abs(closingBalance);
             // Only the magnitude is printed in the opening row, so -1,500 appears as 1,500.00.
             decimal absOpening = Math.Abs(openingBalance);
