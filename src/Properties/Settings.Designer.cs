@@ -8,7 +8,9 @@ namespace Welnovel.Properties {
         private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
         
         public static Settings Default {
-            get => defaultInstance;
+            get {
+                return defaultInstance;
+            }
         }
         
         [global::System.Configuration.UserScopedSettingAttribute()]
