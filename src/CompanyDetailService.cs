@@ -4,7 +4,7 @@
  * requests and merges their leaf tags into one case-insensitive dictionary, where the first value
  * for a tag wins. It then fills gaps from list-field requests, a report request, and the
  * statutory, PAN/CIN and GST services, and Build maps the dictionary to the typed model through
- * P's alias lists. SyncAsync wraps this and posts the result, while GetAddressLinesAsync and
+ * FirstOf's alias lists. SyncAsync wraps this and posts the result, while GetAddressLinesAsync and
  * GetInvoiceCompanyInfoAsync reuse the list-field and report requests. Every request passes
  * through SendToTally, which escapes stray ampersands and strips characters XML forbids, and
  * SafeParseXml parses the reply leniently.
@@ -250,23 +250,23 @@ namespace Welnovel
                     // Local helper that ignores blank values, never overwrites an existing key and
                     // trims what it stores. A PAN already merged under INCOMETAXNUMBER from a
                     // fetch list therefore beats stat.Pan.
-                    void As(string key, string value)
+                    void AddIfMissing(string key, string value)
                     {
                         if (!string.IsNullOrWhiteSpace(value) && !merged.ContainsKey(key))
                             merged[key] = value.Trim();
                     }
-                    As("GSTIN", stat.Gstin);
-                    As("INCOMETAXNUMBER", stat.Pan);
-                    As("CIN", stat.Cin);
-                    As("TAN", stat.Tan);
-                    As("STATECODE", stat.StateCode);
-                    As("STATENAME", stat.StateName);
-                    As("COUNTRYNAME", stat.CountryName);
-                    As("PINCODE", stat.Pincode);
+                    AddIfMissing("GSTIN", stat.Gstin);
+                    AddIfMissing("INCOMETAXNUMBER", stat.Pan);
+                    AddIfMissing("CIN", stat.Cin);
+                    AddIfMissing("TAN", stat.Tan);
+                    AddIfMissing("STATECODE", stat.StateCode);
+                    AddIfMissing("STATENAME", stat.StateName);
+                    AddIfMissing("COUNTRYNAME", stat.CountryName);
+                    AddIfMissing("PINCODE", stat.Pincode);
                     // The statutory address list is joined with ', ' like the other address
                     // sources and is used only when ADDRESS.LIST is still absent.
                     if (stat.Address != null && stat.Address.Count > 0)
-                        As("ADDRESS.LIST", string.Join(", ", stat.Address));
+                        AddIfMissing("ADDRESS.LIST", string.Join(", ", stat.Address));
                 }
             }
             catch (Exception ex)
@@ -280,14 +280,14 @@ namespace Welnovel
             {
                 // Goes through the 30-minute cache that GetInvoiceCompanyInfoAsync also uses, so
                 // both paths see the same lookup result within that window.
-                var id = await GetPanCinCachedAsync(companyName);
-                if (id != null)
+                var panCin = await GetPanCinCachedAsync(companyName);
+                if (panCin != null)
                 {
                     // A blank CIN from the lookup leaves any CIN set by an earlier stage in place.
-                    if (!string.IsNullOrWhiteSpace(id.Cin))
-                        merged["CIN"] = id.Cin.Trim();
-                    if (!string.IsNullOrWhiteSpace(id.Pan) && !merged.ContainsKey("INCOMETAXNUMBER"))
-                        merged["INCOMETAXNUMBER"] = id.Pan.Trim();
+                    if (!string.IsNullOrWhiteSpace(panCin.Cin))
+                        merged["CIN"] = panCin.Cin.Trim();
+                    if (!string.IsNullOrWhiteSpace(panCin.Pan) && !merged.ContainsKey("INCOMETAXNUMBER"))
+                        merged["INCOMETAXNUMBER"] = panCin.Pan.Trim();
                 }
             }
             catch (Exception ex)
@@ -668,13 +668,13 @@ namespace Welnovel
                     // Only a blank CIN or PAN is filled, trimmed and upper-cased, so unlike
                     // GetCompanyDetails this path does not override a CIN taken from the report.
                     // Exceptions here reach the outer catch, and info is still returned.
-                    PanCinInfo sid = await GetPanCinCachedAsync(companyName);
-                    if (sid != null)
+                    PanCinInfo panCin = await GetPanCinCachedAsync(companyName);
+                    if (panCin != null)
                     {
-                        if (string.IsNullOrWhiteSpace(info.Cin) && !string.IsNullOrWhiteSpace(sid.Cin))
-                            info.Cin = sid.Cin.Trim().ToUpperInvariant();
-                        if (string.IsNullOrWhiteSpace(info.Pan) && !string.IsNullOrWhiteSpace(sid.Pan))
-                            info.Pan = sid.Pan.Trim().ToUpperInvariant();
+                        if (string.IsNullOrWhiteSpace(info.Cin) && !string.IsNullOrWhiteSpace(panCin.Cin))
+                            info.Cin = panCin.Cin.Trim().ToUpperInvariant();
+                        if (string.IsNullOrWhiteSpace(info.Pan) && !string.IsNullOrWhiteSpace(panCin.Pan))
+                            info.Pan = panCin.Pan.Trim().ToUpperInvariant();
                     }
                 }
 
@@ -709,10 +709,10 @@ namespace Welnovel
                     DateTime.Now - hit.Key < TimeSpan.FromMinutes(30))
                     return hit.Value;
             }
-            PanCinInfo id = await new CompanyPanCinService().GetAsync(companyName);
-            if (id != null)
-                lock (PanCinCache) PanCinCache[key] = new KeyValuePair<DateTime, PanCinInfo>(DateTime.Now, id);
-            return id;
+            PanCinInfo panCin = await new CompanyPanCinService().GetAsync(companyName);
+            if (panCin != null)
+                lock (PanCinCache) PanCinCache[key] = new KeyValuePair<DateTime, PanCinInfo>(DateTime.Now, panCin);
+            return panCin;
         }
 
         private static XElement PickCompany(XDocument doc, string name)
@@ -791,28 +791,28 @@ namespace Welnovel
 
         private static TallyCompanyInfo Build(XElement c, Dictionary<string, string> d)
         {
-            // Each typed field takes the first non-empty value among its aliases through P; Phone,
-            // for example, tries PHONENUMBER, then LEDGERPHONE, TELEPHONENUMBER and PHONE. A field
-            // with no match becomes an empty string, never null.
+            // Each typed field takes the first non-empty value among its aliases through FirstOf;
+            // Phone, for example, tries PHONENUMBER, then LEDGERPHONE, TELEPHONENUMBER and PHONE. A
+            // field with no match becomes an empty string, never null.
             var info = new TallyCompanyInfo
             {
-                Name          = P(d, "NAME"),
+                Name          = FirstOf(d, "NAME"),
                 MailingName   = MailingNameOf(d),
                 Address       = AddressOf(d),
-                State         = P(d, "STATENAME", "LEDSTATENAME", "STATE"),
-                Country       = P(d, "COUNTRYNAME", "COUNTRY"),
-                Pincode       = P(d, "PINCODE", "PIN"),
-                Phone         = P(d, "PHONENUMBER", "LEDGERPHONE", "TELEPHONENUMBER", "PHONE"),
-                Mobile        = P(d, "MOBILENUMBER", "LEDGERMOBILE", "MOBILENUMBERS", "MOBILENUMBERS.LIST", "MOBILE"),
-                FaxNumber     = P(d, "FAXNUMBER", "FAX"),
-                CompanyNumber = P(d, "COMPANYNUMBER"),
-                Email         = P(d, "EMAIL", "EMAILID"),
-                Website       = P(d, "WEBSITE"),
-                Pan           = P(d, "INCOMETAXNUMBER", "PAN"),
-                Gstin         = P(d, "GSTIN", "GSTREGISTRATIONNUMBER", "GSTREGNUMBER"),
-                Cin           = P(d, "CIN", "CORPORATEIDENTITYNO", "CINNUMBER"),
-                CurrencySymbol= P(d, "BASECURRENCYSYMBOL", "CURRENCYSYMBOL"),
-                FormalName    = P(d, "BASECURRENCYNAME", "FORMALNAME", "MAILINGNAME"),
+                State         = FirstOf(d, "STATENAME", "LEDSTATENAME", "STATE"),
+                Country       = FirstOf(d, "COUNTRYNAME", "COUNTRY"),
+                Pincode       = FirstOf(d, "PINCODE", "PIN"),
+                Phone         = FirstOf(d, "PHONENUMBER", "LEDGERPHONE", "TELEPHONENUMBER", "PHONE"),
+                Mobile        = FirstOf(d, "MOBILENUMBER", "LEDGERMOBILE", "MOBILENUMBERS", "MOBILENUMBERS.LIST", "MOBILE"),
+                FaxNumber     = FirstOf(d, "FAXNUMBER", "FAX"),
+                CompanyNumber = FirstOf(d, "COMPANYNUMBER"),
+                Email         = FirstOf(d, "EMAIL", "EMAILID"),
+                Website       = FirstOf(d, "WEBSITE"),
+                Pan           = FirstOf(d, "INCOMETAXNUMBER", "PAN"),
+                Gstin         = FirstOf(d, "GSTIN", "GSTREGISTRATIONNUMBER", "GSTREGNUMBER"),
+                Cin           = FirstOf(d, "CIN", "CORPORATEIDENTITYNO", "CINNUMBER"),
+                CurrencySymbol= FirstOf(d, "BASECURRENCYSYMBOL", "CURRENCYSYMBOL"),
+                FormalName    = FirstOf(d, "BASECURRENCYNAME", "FORMALNAME", "MAILINGNAME"),
                 All           = d
             };
             return info;
@@ -822,7 +822,7 @@ namespace Welnovel
         {
             // ADDRESS.LIST comes first because Flatten, the list-field fallback, the report and
             // the statutory merge all store address lines there.
-            string multi = P(d, "ADDRESS.LIST", "ADDRESS", "MAILINGADDRESS", "COMPANYADDRESS", "ADDRESSLIST");
+            string multi = FirstOf(d, "ADDRESS.LIST", "ADDRESS", "MAILINGADDRESS", "COMPANYADDRESS", "ADDRESSLIST");
             if (!string.IsNullOrEmpty(multi)) return multi;
             // Last resort: joins every non-blank value whose key contains ADDR, in the
             // dictionary's enumeration order. If there is no such key, the result is an empty
@@ -835,15 +835,15 @@ namespace Welnovel
         {
             // MAILINGNAME.LIST holds the mailing-name entries joined by Flatten. The plain NAME is
             // used only when none of these aliases has a value.
-            string m = P(d, "MAILINGNAME.LIST", "LEGALNAME", "LEDGERMAILINGNAME", "COMPANYMAILINGNAME");
+            string m = FirstOf(d, "MAILINGNAME.LIST", "LEGALNAME", "LEDGERMAILINGNAME", "COMPANYMAILINGNAME");
             if (!string.IsNullOrEmpty(m)) return m;
             // A trailing "(from 1-Apr-26)" suffix on the name is metadata, not
             // the company name — don't store it.
-            string n = P(d, "NAME");
+            string n = FirstOf(d, "NAME");
             // The pattern removes an optional dash and a final parenthesised '(from …)' group at
             // the very end of the name. Example: 'Shop One - (from year start)' becomes 'Shop
             // One', while a name with the bracket elsewhere is left as is. A missing NAME yields
-            // an empty string because P never returns null.
+            // an empty string because FirstOf never returns null.
             return System.Text.RegularExpressions.Regex
                 .Replace(n, @"\s*-?\s*\(from [^)]*\)\s*$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
                 .Trim();
@@ -861,7 +861,7 @@ namespace Welnovel
         /// Example: PHONENUMBER = '' and LEDGERPHONE = '123' gives '123'. The order of the aliases
         /// therefore decides precedence in Build.
         /// </summary>
-        private static string P(Dictionary<string, string> d, params string[] tags)
+        private static string FirstOf(Dictionary<string, string> d, params string[] tags)
         {
             foreach (string t in tags)
                 if (d.TryGetValue(t, out string v) && !string.IsNullOrEmpty(v)) return v;

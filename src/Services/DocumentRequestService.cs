@@ -27,14 +27,14 @@ namespace Welnovel.Services
 
         // ---------- MAIN ENTRY ----------
         // ---------- Load pending document requests ----------
-        public async Task LoadPendingDocumentRequest(TallyRequestModel _request)
+        public async Task LoadPendingDocumentRequest(TallyRequestModel request)
         {
             try
             {
                 // Step 1: get pending document requests from cloud
                 string url = BaseUrl + "DocumentRequest/LoadPendingDocumentRequest/";
                 var jsonContent = new StringContent(
-                    JsonConvert.SerializeObject(_request),
+                    JsonConvert.SerializeObject(request),
                     Encoding.UTF8, "application/json");
 
                 var response = await _httpClient.PostAsync(url, jsonContent);
@@ -61,12 +61,12 @@ namespace Welnovel.Services
                             var local = doc;
 
                             local.documenturl =
-                                await CreateLedgerPdf(_request, doc);
+                                await CreateLedgerPdf(request, doc);
 
                             // push updated model to the document-url API
                             if (!string.IsNullOrEmpty(doc.documenturl))
                             {
-                                string documenturl =
+                                string updateUrl =
                                     BaseUrl +
                                     "DocumentRequest/UpdateDocumentUrlById";
 
@@ -77,7 +77,7 @@ namespace Welnovel.Services
                                         "application/json");
 
                                 using (var urlResponse = await _httpClient.PostAsync(
-                                    documenturl,
+                                    updateUrl,
                                     pdfUrlContent))
                                     urlResponse.EnsureSuccessStatusCode();
                             }
@@ -98,33 +98,33 @@ namespace Welnovel.Services
             }
         }
 
-        public async Task<string> CreateLedgerPdf(TallyRequestModel _request, DocumentRequestModel _doc)
+        public async Task<string> CreateLedgerPdf(TallyRequestModel request, DocumentRequestModel doc)
         {
             // file name
-            _doc.documentname = _doc.documentrequestid + ".pdf";
+            doc.documentname = doc.documentrequestid + ".pdf";
 
             // ensure report folder exists
             System.IO.Directory.CreateDirectory(TallyReportsFolder);
 
-            string reportFilePath = System.IO.Path.Combine(TallyReportsFolder, _doc.documentname);
+            string reportFilePath = System.IO.Path.Combine(TallyReportsFolder, doc.documentname);
 
             // ----- fetch raw data from Tally -----
-            var vouchersXml = await GetLedgerVouchersXmlAsync(_request.companyname, _doc.partyname,
-                                                              _doc.fromdate, _doc.todate);
-            var vouchers = LedgerVoucherParser.ParseVouchers(vouchersXml, _doc.partyname);
+            var vouchersXml = await GetLedgerVouchersXmlAsync(request.companyname, doc.partyname,
+                                                              doc.fromdate, doc.todate);
+            var vouchers = LedgerVoucherParser.ParseVouchers(vouchersXml, doc.partyname);
 
-            var balances = await GetLedgerBalancesAsync(_request.companyname, _doc.partyname,_doc.fromdate, _doc.todate);
+            var balances = await GetLedgerBalancesAsync(request.companyname, doc.partyname,doc.fromdate, doc.todate);
             decimal opening = balances.Opening;
             decimal closing = balances.Closing;
 
-            decimal openingDr = ResolveOpeningDr(_doc.partyname, vouchers, opening, closing);
+            decimal openingDr = ResolveOpeningDr(doc.partyname, vouchers, opening, closing);
 
             // ----- header information (company + party) from Tally -----
-            var header = await BuildHeaderInfoAsync(_request.companyname, _doc.partyname);
+            var header = await BuildHeaderInfoAsync(request.companyname, doc.partyname);
 
             // Generate PDF
-            TallyLedgerReport.Generate(_request.companyname, header, _doc.partyname,
-               _doc.fromdate, _doc.todate, openingDr, vouchers, reportFilePath);
+            TallyLedgerReport.Generate(request.companyname, header, doc.partyname,
+               doc.fromdate, doc.todate, openingDr, vouchers, reportFilePath);
 
             // upload to S3
             var uploader = new S3FileUploader();

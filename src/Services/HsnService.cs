@@ -63,8 +63,8 @@ namespace Welnovel.Services
             // Save raw XML for offline review
             try
             {
-                var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hsn_master_sync.xml");
-                File.WriteAllText(dir, raw);
+                var dumpPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hsn_master_sync.xml");
+                File.WriteAllText(dumpPath, raw);
             }
             catch { }
 

@@ -351,12 +351,12 @@ namespace Welnovel.Services
                         pending = n.InnerText;
                         break;
                     case "DSPVCHEXPLVALUE":
-                        decimal d1 = ParseDec(n.SelectSingleNode("DSPVCHEXPLDRAMTEXCELEXPORT")?.InnerText);
-                        decimal c1 = ParseDec(n.SelectSingleNode("DSPVCHEXPLCRAMTEXCELEXPORT")?.InnerText);
+                        decimal explDr = ParseDec(n.SelectSingleNode("DSPVCHEXPLDRAMTEXCELEXPORT")?.InnerText);
+                        decimal explCr = ParseDec(n.SelectSingleNode("DSPVCHEXPLCRAMTEXCELEXPORT")?.InnerText);
                         
                         // The debit export wins when it is non-zero; for example, a blank debit
                         // and a credit of "250" give 250.
-                        decimal explAmt = Math.Abs(d1 != 0 ? d1 : c1);
+                        decimal explAmt = Math.Abs(explDr != 0 ? explDr : explCr);
 
                         // The side comes from the last header amount: after a debit header,
                         // explosion rows are debits. With no header amount seen (headerIsDebit

@@ -3,9 +3,9 @@
  * single export request, and turns the XML reply into SvVoucher objects. PullAllAsync builds the
  * envelope with BuildRequest, sends it through a caller-supplied post delegate, and hands any
  * non-blank reply to Parse. Parse cleans the text with TallyXml.Sanitize and reads each VOUCHER
- * element through small helpers: T gives trimmed text or null, M and NumPart give decimals, D
- * gives dates and Yes gives flags. Absent or unparseable values become null, 0 or the default date
- * rather than errors.
+ * element through small helpers: TextOf gives trimmed text or null, DecimalOf and NumPart give
+ * decimals, DateOf gives dates and Yes gives flags. Absent or unparseable values become null, 0 or
+ * the default date rather than errors.
  */
 using System;
 using System.Collections.Generic;
@@ -152,24 +152,24 @@ namespace Welnovel.Services
             {
                 var v = new SvVoucher
                 {
-                    MasterId = Attr(n, "REMOTEID") ?? T(n, "MASTERID"),
-                    VoucherType = T(n, "VOUCHERTYPENAME"),
-                    VoucherNumber = T(n, "VOUCHERNUMBER"),
-                    Date = D(T(n, "DATE")) ?? default,
-                    Reference = T(n, "REFERENCE"),
-                    ReferenceDate = D(T(n, "REFERENCEDATE")),
-                    PartyName = T(n, "PARTYLEDGERNAME") ?? T(n, "PARTYNAME"),
-                    PartyGstin = T(n, "PARTYGSTIN"),
-                    PlaceOfSupply = T(n, "PLACEOFSUPPLY"),
-                    BuyerState = T(n, "STATENAME"),
-                    ConsigneeName = T(n, "BASICBUYERNAME"),
-                    Narration = T(n, "NARRATION"),
-                    VehicleNo = T(n, "BASICSHIPVESSELNO"),
-                    DispatchDocNo = T(n, "BASICSHIPDOCUMENTNO"),
-                    Irn = T(n, "IRN"),
-                    IsInvoice = Yes(T(n, "ISINVOICE")),
-                    IsCancelled = Yes(T(n, "ISCANCELLED")),
-                    IsOptional = Yes(T(n, "ISOPTIONAL")),
+                    MasterId = Attr(n, "REMOTEID") ?? TextOf(n, "MASTERID"),
+                    VoucherType = TextOf(n, "VOUCHERTYPENAME"),
+                    VoucherNumber = TextOf(n, "VOUCHERNUMBER"),
+                    Date = DateOf(TextOf(n, "DATE")) ?? default,
+                    Reference = TextOf(n, "REFERENCE"),
+                    ReferenceDate = DateOf(TextOf(n, "REFERENCEDATE")),
+                    PartyName = TextOf(n, "PARTYLEDGERNAME") ?? TextOf(n, "PARTYNAME"),
+                    PartyGstin = TextOf(n, "PARTYGSTIN"),
+                    PlaceOfSupply = TextOf(n, "PLACEOFSUPPLY"),
+                    BuyerState = TextOf(n, "STATENAME"),
+                    ConsigneeName = TextOf(n, "BASICBUYERNAME"),
+                    Narration = TextOf(n, "NARRATION"),
+                    VehicleNo = TextOf(n, "BASICSHIPVESSELNO"),
+                    DispatchDocNo = TextOf(n, "BASICSHIPDOCUMENTNO"),
+                    Irn = TextOf(n, "IRN"),
+                    IsInvoice = Yes(TextOf(n, "ISINVOICE")),
+                    IsCancelled = Yes(TextOf(n, "ISCANCELLED")),
+                    IsOptional = Yes(TextOf(n, "ISOPTIONAL")),
                 };
                 // Lines are trimmed but kept even when empty, so blank address lines stay in the
                 // list.
@@ -181,12 +181,12 @@ namespace Welnovel.Services
                 {
                     var line = new SvLedgerLine
                     {
-                        Ledger = T(l, "LEDGERNAME"),
-                        Amount = M(T(l, "AMOUNT")),
-                        IsDeemedPositive = Yes(T(l, "ISDEEMEDPOSITIVE")),
-                        IsPartyLedger = Yes(T(l, "ISPARTYLEDGER")),
-                        TaxRate = M(T(l, "BASICRATEOFINVOICETAX.LIST/BASICRATEOFINVOICETAX"
-                                      ) ?? T(l, "RATEOFINVOICETAX")),
+                        Ledger = TextOf(l, "LEDGERNAME"),
+                        Amount = DecimalOf(TextOf(l, "AMOUNT")),
+                        IsDeemedPositive = Yes(TextOf(l, "ISDEEMEDPOSITIVE")),
+                        IsPartyLedger = Yes(TextOf(l, "ISPARTYLEDGER")),
+                        TaxRate = DecimalOf(TextOf(l, "BASICRATEOFINVOICETAX.LIST/BASICRATEOFINVOICETAX"
+                                      ) ?? TextOf(l, "RATEOFINVOICETAX")),
                     };
                     foreach (XmlNode b in l.SelectNodes("BILLALLOCATIONS.LIST/NAME"))
                         line.BillRefs.Add(b.InnerText.Trim());
@@ -198,25 +198,25 @@ namespace Welnovel.Services
 
                 foreach (XmlNode it in n.SelectNodes("ALLINVENTORYENTRIES.LIST | INVENTORYENTRIES.LIST"))
                 {
-                    string item = T(it, "STOCKITEMNAME");
+                    string item = TextOf(it, "STOCKITEMNAME");
                     // Entries without a stock item name are skipped entirely.
                     if (string.IsNullOrWhiteSpace(item)) continue;
                     // BILLEDQTY is preferred over ACTUALQTY; text such as "84 Pcs" gives Qty 84
                     // and Unit "Pcs".
-                    string qtyRaw = T(it, "BILLEDQTY") ?? T(it, "ACTUALQTY");
-                    string rateRaw = T(it, "RATE");
+                    string qtyRaw = TextOf(it, "BILLEDQTY") ?? TextOf(it, "ACTUALQTY");
+                    string rateRaw = TextOf(it, "RATE");
                     v.Items.Add(new SvStockLine
                     {
                         Item = item,
-                        Description = T(it, "BASICUSERDESCRIPTION.LIST/BASICUSERDESCRIPTION"),
+                        Description = TextOf(it, "BASICUSERDESCRIPTION.LIST/BASICUSERDESCRIPTION"),
                         Qty = NumPart(qtyRaw),
                         Unit = UnitPart(qtyRaw),
                         Rate = NumPart(rateRaw),
-                        Amount = M(T(it, "AMOUNT")),
-                        DiscountPct = M(T(it, "DISCOUNT")),
-                        Godown = T(it, "BATCHALLOCATIONS.LIST/GODOWNNAME"),
-                        Batch = T(it, "BATCHALLOCATIONS.LIST/BATCHNAME"),
-                        SalesLedger = T(it, "ACCOUNTINGALLOCATIONS.LIST/LEDGERNAME"),
+                        Amount = DecimalOf(TextOf(it, "AMOUNT")),
+                        DiscountPct = DecimalOf(TextOf(it, "DISCOUNT")),
+                        Godown = TextOf(it, "BATCHALLOCATIONS.LIST/GODOWNNAME"),
+                        Batch = TextOf(it, "BATCHALLOCATIONS.LIST/BATCHNAME"),
+                        SalesLedger = TextOf(it, "ACCOUNTINGALLOCATIONS.LIST/LEDGERNAME"),
                     });
                 }
 
@@ -233,7 +233,7 @@ namespace Welnovel.Services
         }
 
         // ── tiny parse helpers ─────────────────────────────────────────────────
-        private static string T(XmlNode n, string path)
+        private static string TextOf(XmlNode n, string path)
         {
             // Returns null for a missing node or whitespace-only text, which lets callers chain
             // fallbacks with ??.
@@ -253,7 +253,7 @@ namespace Welnovel.Services
             // Case-insensitive, and null or any other text gives false.
             return string.Equals(s, "Yes", StringComparison.OrdinalIgnoreCase);
         }
-        private static DateTime? D(string s)
+        private static DateTime? DateOf(string s)
         {
             // Tally's DATE is yyyyMMdd.
             DateTime d;
@@ -262,7 +262,7 @@ namespace Welnovel.Services
             return DateTime.TryParseExact(s, "yyyyMMdd", null, DateTimeStyles.None, out d)
                 ? (DateTime?)d : null;
         }
-        private static decimal M(string s)
+        private static decimal DecimalOf(string s)
         {
             decimal d;
             // NumberStyles.Any with the invariant culture accepts signs, thousands commas and
@@ -277,7 +277,7 @@ namespace Welnovel.Services
             // Keeps the leading run of digits, dots, minus signs and commas: "1,200.5 Kg" gives
             // "1,200.5" and then 1200.5, while "0.00Pcs" gives 0.
             string head = new string(s.Trim().TakeWhile(c => char.IsDigit(c) || c == '.' || c == '-' || c == ',').ToArray());
-            return M(head.Replace(",", ""));
+            return DecimalOf(head.Replace(",", ""));
         }
         private static string UnitPart(string s)
         {

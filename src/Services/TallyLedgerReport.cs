@@ -72,7 +72,7 @@ namespace Welnovel.Services
 
             vouchers = vouchers ?? new List<LedgerVoucherBlock>();
             // Shown in both the page header and the summary bar, as "dd-MMM-yyyy to dd-MMM-yyyy".
-            string period = D(fromDate) + " to " + D(toDate);
+            string period = DateText(fromDate) + " to " + DateText(toDate);
 
             // ── measure ────────────────────────────────────────────────────────────────
             // One pass to build the running balance and the height of every voucher's block before
@@ -426,7 +426,7 @@ namespace Welnovel.Services
         {
             Row r = t.AddRow();
             r.Format.SpaceBefore = Unit.FromPoint(3);
-            Put(r, 0, D(date));
+            Put(r, 0, DateText(date));
             // "To" marks the debit side and "By" the credit side, the same prefixes used for
             // vouchers and the closing row.
             PutLabel(r, 1, dr ? "To" : "By", "Opening Balance");
@@ -442,7 +442,7 @@ namespace Welnovel.Services
 
             // The date is printed only when it differs from the previous voucher's and the voucher
             // has one.
-            if (showDate && v.Date.HasValue) Put(r, 0, D(v.Date.Value));
+            if (showDate && v.Date.HasValue) Put(r, 0, DateText(v.Date.Value));
             PutLabel(r, 1, v.IsDebit ? "To" : "By", v.Particulars);
             // With no breakup, the narration sits inside the particulars cell beneath the name.
             if (v.Breakup.Count == 0 && Has(v.Narration)) PutNarration(r.Cells[1], v.Narration);
@@ -661,7 +661,7 @@ namespace Welnovel.Services
         /// <summary>
         /// The invariant culture keeps month abbreviations the same whatever the machine's culture.
         /// </summary>
-        static string D(DateTime d) => d.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture);
+        static string DateText(DateTime d) => d.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Lines is the estimated height used to fit items on a page. Dr and Cr add to the running

@@ -14,12 +14,12 @@ namespace Welnovel.Services
     public class TallyService
     {
         
-        public List<FinancialMonth> GetCurrentFinancialYearMonths(FinancialYearModel _model)
+        public List<FinancialMonth> GetCurrentFinancialYearMonths(FinancialYearModel year)
         {
-            List<FinancialMonth> _listmonths = new List<FinancialMonth>();
+            List<FinancialMonth> months = new List<FinancialMonth>();
             DateTime currentDate = DateTime.Today;
-            DateTime startOfYear = _model.startdate;
-            DateTime endOfYear = _model.enddate;
+            DateTime startOfYear = year.startdate;
+            DateTime endOfYear = year.enddate;
 
             // Loop through months from the financial year start to the current month
             for (DateTime date = startOfYear; date <= currentDate; date = date.AddMonths(1))
@@ -30,7 +30,7 @@ namespace Welnovel.Services
 
                 // The names from MMMM and MMM follow the current culture, so the strings change
                 // with the machine's settings.
-                _listmonths.Add(new FinancialMonth
+                months.Add(new FinancialMonth
                 {
                     MonthNumber = date.Month,
                     MonthName = date.ToString("MMMM"),
@@ -41,7 +41,7 @@ namespace Welnovel.Services
                 });
             }
 
-            return _listmonths;
+            return months;
         }
 
         public string ConvertXmlToJson(string xml)
