@@ -794,7 +794,7 @@ namespace Welnovel
             // Each typed field takes the first non-empty value among its aliases through FirstOf;
             // Phone, for example, tries PHONENUMBER, then LEDGERPHONE, TELEPHONENUMBER and PHONE. A
             // field with no match becomes an empty string, never null.
-            var info = new TallyCompanyInfo
+            return new TallyCompanyInfo
             {
                 Name          = FirstOf(d, "NAME"),
                 MailingName   = MailingNameOf(d),
@@ -815,7 +815,6 @@ namespace Welnovel
                 FormalName    = FirstOf(d, "BASECURRENCYNAME", "FORMALNAME", "MAILINGNAME"),
                 All           = d
             };
-            return info;
         }
 
         private static string AddressOf(Dictionary<string, string> d)
@@ -844,8 +843,8 @@ namespace Welnovel
             // the very end of the name. Example: 'Shop One - (from year start)' becomes 'Shop
             // One', while a name with the bracket elsewhere is left as is. A missing NAME yields
             // an empty string because FirstOf never returns null.
-            return System.Text.RegularExpressions.Regex
-                .Replace(n, @"\s*-?\s*\(from [^)]*\)\s*$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+            return Regex
+                .Replace(n, @"\s*-?\s*\(from [^)]*\)\s*$", "", RegexOptions.IgnoreCase)
                 .Trim();
         }
 
@@ -901,7 +900,7 @@ namespace Welnovel
             // Any & that does not begin one of the five XML named entities or a numeric reference
             // is escaped. Example: 'R & D' becomes 'R &amp; D'; '&amp;', '&#38;' and '&#x26;' stay
             // as they are; '&nbsp;' is escaped because nbsp is not in the list.
-            return System.Text.RegularExpressions.Regex.Replace(
+            return Regex.Replace(
                 xml,
                 @"&(?!(?:amp|lt|gt|quot|apos|#\d+|#x[0-9a-fA-F]+);)",
                 "&amp;"
@@ -917,7 +916,7 @@ namespace Welnovel
         {
             if (string.IsNullOrEmpty(text)) return text;
 
-            var result = new System.Text.StringBuilder(text.Length);
+            var result = new StringBuilder(text.Length);
 
             for (int i = 0; i < text.Length; i++)
             {

@@ -154,10 +154,9 @@ namespace Welnovel
                 }
                 if (string.IsNullOrEmpty(info.Pan) && PanRx.IsMatch(valU))
                 {
-                    var key = el.Name.LocalName.ToUpperInvariant();
                     // A PAN-shaped value counts only under a tag whose name contains PAN or
                     // INCOMETAX; the first such value in document order wins.
-                    if (key.Contains("PAN") || key.Contains("INCOMETAX"))
+                    if (keyU.Contains("PAN") || keyU.Contains("INCOMETAX"))
                     {
                         info.Pan = PanRx.Match(valU).Value;
                         info.PanSource = el.Name.LocalName;

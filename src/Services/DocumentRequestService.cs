@@ -58,9 +58,7 @@ namespace Welnovel.Services
                     {
                         try
                         {
-                            var local = doc;
-
-                            local.documenturl =
+                            doc.documenturl =
                                 await CreateLedgerPdf(request, doc);
 
                             // push updated model to the document-url API
@@ -128,11 +126,10 @@ namespace Welnovel.Services
 
             // upload to S3
             var uploader = new S3FileUploader();
-            string s3Url = await uploader.UploadFileToS3Async(reportFilePath,
+            return await uploader.UploadFileToS3Async(reportFilePath,
                 "document-store", "DocumentRequest",
                 "YOUR_AWS_ACCESS_KEY",
                 "YOUR_AWS_SECRET_KEY");
-            return s3Url;
         }
 
         /// <summary>
@@ -305,8 +302,7 @@ namespace Welnovel.Services
     </BODY>
 </ENVELOPE>";
 
-            var raw = await PostToTallyAsync(xml);
-            return raw;
+            return await PostToTallyAsync(xml);
         }
 
         /// <summary>

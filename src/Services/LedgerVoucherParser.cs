@@ -125,7 +125,7 @@ namespace Welnovel.Services
                     decimal abs = Math.Abs(p.Item2);
                     lines.Add(new LedgerLine
                     {
-                        Date = headerWritten ? (DateTime?)null : date,
+                        Date = headerWritten ? null : date,
                         VchType = headerWritten ? null : vchType,
                         VoucherNumber = headerWritten ? null : vchNo,
                         Particulars = p.Item1,
@@ -242,8 +242,7 @@ namespace Welnovel.Services
                 // Sales 1000, debit "TDS Payable" 100 and debit Discount 50 give lineCr 1000,
                 // lineDr 50 and invoice value 950 on a debit block; a credit block always gets 0.
                 decimal lineDr = parts.Where(c => c.IsDebit && c.Name.IndexOf("TDS", StringComparison.OrdinalIgnoreCase) < 0).Sum(c => c.Amount);
-                decimal invoiceVal = block.IsDebit && (lineCr - lineDr) > 0m ? (lineCr - lineDr) : 0m;
-                block.InvoiceValue = invoiceVal;
+                block.InvoiceValue = block.IsDebit && (lineCr - lineDr) > 0m ? (lineCr - lineDr) : 0m;
 
                 // With exactly one other leg, its name becomes the particulars. With none or
                 // several, the block reads "(as per details)" and carries every other leg as

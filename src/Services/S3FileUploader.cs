@@ -31,8 +31,7 @@ namespace Welnovel.Services
                 await transferUtility.UploadAsync(filePath, bucketName, s3Key);
 
                 // Return full S3 URL
-                string s3Url = s3baseurl + s3Key;
-                return s3Url;
+                return s3baseurl + s3Key;
             }
         }
     }

@@ -42,9 +42,9 @@ namespace Welnovel.Services
         /// "dishonou?r" matches both spellings. The pattern is built once and reused for every
         /// voucher.
         /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex ReversalRx = new System.Text.RegularExpressions.Regex(
+        private static readonly Regex ReversalRx = new Regex(
             "returned unpaid|bounce|dishonou?r|reversal of|cheque return|chq return",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
+            RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private const bool UseTypeIcons = false;
 
@@ -83,7 +83,7 @@ namespace Welnovel.Services
             // value reached after that voucher.
             decimal balance = openingDr;
             decimal salesStat = 0; int salesStatCount = 0;
-            decimal receiptStat = 0; int receiptStatCount = 0, advanceStatCount = 0;
+            decimal receiptStat = 0; int receiptStatCount = 0;
             decimal advanceStat = 0;
             decimal reversalStat = 0; int reversalStatCount = 0;
 
@@ -128,8 +128,6 @@ namespace Welnovel.Services
 
                 // Render runs later, during pagination, so the lambda needs this voucher, its date
                 // flag and its balance as they stand now.
-                LedgerVoucherBlock captured = v;   // closures below
-                bool sd = showDate;
 
                 // Height: particulars or voucher number, whichever wraps more, each breakup line,
                 // and the narration.
@@ -142,7 +140,7 @@ namespace Welnovel.Services
                 if (Has(v.Narration)) lines += 0.9 * Wrap(v.Narration, 44);
 
                 items.Add(new Item { Lines = lines, Dr = v.IsDebit ? v.Amount : 0, Cr = v.IsDebit ? 0 : v.Amount, Bal = after,
-                    Render = t => AddVoucher(t, captured, sd, after) });
+                    Render = t => AddVoucher(t, v, showDate, after) });
             }
 
             // These totals are summed before the footer Item is added, so they cover the opening
@@ -159,7 +157,7 @@ namespace Welnovel.Services
             var doc = new Document();
             // Every paragraph that sets no font of its own inherits Arial 8pt from the Normal
             // style.
-            MigraDoc.DocumentObjectModel.Style ns = doc.Styles["Normal"];
+            Style ns = doc.Styles["Normal"];
             ns.Font.Name = "Arial";
             ns.Font.Size = Unit.FromPoint(8);
 
@@ -634,17 +632,17 @@ namespace Welnovel.Services
 
         // ── helpers ───────────────────────────────────────────────────────────────────
 
-        static readonly MigraDoc.DocumentObjectModel.Color Ink = Rgb(0x1B2A41);
-        static readonly MigraDoc.DocumentObjectModel.Color Grey = Rgb(0x6B7280);
-        static readonly MigraDoc.DocumentObjectModel.Color DrText = Rgb(0xB26A00);
-        static readonly MigraDoc.DocumentObjectModel.Color CrText = Rgb(0x1B7A3E);
+        static readonly Color Ink = Rgb(0x1B2A41);
+        static readonly Color Grey = Rgb(0x6B7280);
+        static readonly Color DrText = Rgb(0xB26A00);
+        static readonly Color CrText = Rgb(0x1B7A3E);
 
         /// <summary>
         /// Splits a 0xRRGGBB integer into its red, green and blue bytes.
         /// </summary>
-        static MigraDoc.DocumentObjectModel.Color Rgb(int hex)
+        static Color Rgb(int hex)
         {
-            return MigraDoc.DocumentObjectModel.Color.FromRgb(
+            return Color.FromRgb(
                 (byte)((hex >> 16) & 0xFF), (byte)((hex >> 8) & 0xFF), (byte)(hex & 0xFF));
         }
 
@@ -678,7 +676,7 @@ namespace Welnovel.Services
         {
             // A null name gives an empty string. "X - (from Y)" at the very end becomes "X"; the
             // same text elsewhere in the name is left alone.
-            return System.Text.RegularExpressions.Regex.Replace(name ?? "", @"\s*-\s*\(from [^)]*\)\s*$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Trim();
+            return Regex.Replace(name ?? "", @"\s*-\s*\(from [^)]*\)\s*$", "", RegexOptions.IgnoreCase).Trim();
         }
     }
 }

@@ -180,8 +180,7 @@ namespace Welnovel.Services
                 foreach (var taxEntry in voucher.Elements("ALLLEDGERENTRIES.LIST")
                     .Where(x =>
                     {
-                        var ledgerNameRaw = x.Element("LEDGERNAME")?.Value ?? "";
-                        var ledgerName = ledgerNameRaw.Trim();
+                        var ledgerName = (x.Element("LEDGERNAME")?.Value ?? "").Trim();
                         if (string.IsNullOrEmpty(ledgerName)) return false;
 
                         // Exclude sales-type ledgers (e.g., "Sales", "Sales-16%", "Sale - ...")
@@ -222,8 +221,8 @@ namespace Welnovel.Services
             // from a document with no ledgers.
             try
             {
-                System.Xml.Linq.XDocument xdoc = System.Xml.Linq.XDocument.Parse(RemoveInvalidXmlChars(xmlResponse));
-                var contacts = new System.Collections.Generic.List<object>();
+                XDocument xdoc = XDocument.Parse(RemoveInvalidXmlChars(xmlResponse));
+                var contacts = new List<object>();
 
                 // Each LEDGER element carries its name as the NAME attribute
                 foreach (var ledger in xdoc.Descendants("LEDGER"))

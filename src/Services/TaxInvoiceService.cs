@@ -43,9 +43,9 @@ namespace Welnovel.Services
                     list.Add(new TallyInvoiceDetails
                     {
                         invoiceid = 0,
-                        clientmasterid = inv.ClientMasterId.HasValue ? (long?)inv.ClientMasterId.Value : null,
+                        clientmasterid = inv.ClientMasterId,
                         invoiceno = inv.VoucherNumber,
-                        financialyearid = inv.FinancialYearId.HasValue ? (long?)inv.FinancialYearId.Value : null,
+                        financialyearid = inv.FinancialYearId,
                         jsondocument = InvoiceJson.Serialize(inv)
                     });
                 }
@@ -1053,7 +1053,7 @@ namespace Welnovel.Services
         // Clean Tally XML before parsing
         // ---------------------------------------------------
         private static string CleanTallyXml(string raw)
-            => Welnovel.Services.TallyXml.Sanitize(raw);
+            => TallyXml.Sanitize(raw);
         // -------------------------
         // ===== Company helpers ===
         // -------------------------
