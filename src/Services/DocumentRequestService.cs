@@ -31,7 +31,7 @@ namespace Welnovel.Services
         {
             try
             {
-                // Step 1: get pending document requests from cloud
+                // Get pending document requests from cloud
                 string url = BaseUrl + "DocumentRequest/LoadPendingDocumentRequest/";
                 var jsonContent = new StringContent(
                     JsonConvert.SerializeObject(request),

@@ -32,7 +32,7 @@ namespace Welnovel.Services
                 DateTime cutoff = DateTime.Now.AddDays(-daysToKeep);
                 string appLogFile = Path.Combine(logDirectory, "app.log");
 
-                // 1. Parse and clean app.log
+                // Parse and clean app.log
                 if (File.Exists(appLogFile))
                 {
                     try {
@@ -84,7 +84,7 @@ namespace Welnovel.Services
                     }
                 }
 
-                // 2. Delete daily log files (app-*.log)
+                // Delete daily log files (app-*.log)
                 var dailyLogs = Directory.GetFiles(logDirectory, "app-*.log", SearchOption.TopDirectoryOnly);
                 int deletedCount = 0;
                 foreach (var file in dailyLogs)

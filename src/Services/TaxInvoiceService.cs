@@ -83,7 +83,7 @@ namespace Welnovel.Services
             var invoices = new List<TaxInvoiceResponse>();
             try
             {
-                // Step 1: company header (name, address, legacy GST/PAN/bank)
+                // Company header (name, address, legacy GST/PAN/bank)
                 string companyXml = await GetCompanyHeader(companyName);
                 CompanyHeaderModel company = ParseCompanyHeader(companyXml, companyName);
                 // Given the fallback in FindCompanyNode, this is reached only for an empty
@@ -95,7 +95,7 @@ namespace Welnovel.Services
                     return invoices;
                 }
 
-                // Step 1b: dedicated statutory export — carries GSTIN/CIN/PAN/TAN
+                // Dedicated statutory export — carries GSTIN/CIN/PAN/TAN
                 // for companies that store them under GSTDETAILS/STATUTORYDETAILS.
                 CompanyStatutoryModel statutory = await GetCompanyStatutoryAsync(companyName);
                 if (statutory != null)
@@ -115,7 +115,7 @@ namespace Welnovel.Services
                     LogService.Log($"[TaxInvoiceBulk] Statutory merged: Name={company.Name}, GSTIN={company.Gstin}, CIN={company.Cin}");
                 }
 
-                // Step 1c: Banks — immediate fallback to bank-type ledgers
+                // Banks — immediate fallback to bank-type ledgers
                 List<CompanyBankDetail> banks = company.Banks ?? new List<CompanyBankDetail>();
                 // Bank ledgers are fetched only when the company header carried no bank details at
                 // all.
@@ -127,7 +127,7 @@ namespace Welnovel.Services
                 }
                 company.Banks = banks;
 
-                // Step 2: all vouchers of the given type in range
+                // All vouchers of the given type in range
                 string vouchersXml = await GetAllTaxInvoicesXmlAsync(companyName, fromDate, toDate, voucherType);
                 // Malformed voucher XML throws from LoadXml and ends in the catch below, which
                 // returns an empty list.
@@ -139,7 +139,7 @@ namespace Welnovel.Services
                     return invoices;
                 }
 
-                // Step 3: attach the same company header to every invoice
+                // Attach the same company header to every invoice
                 foreach (var inv in invoices)
                 {
                     // Every invoice holds the same CompanyHeaderModel instance, so a change made
@@ -149,7 +149,7 @@ namespace Welnovel.Services
                     inv.BankDetails = new List<CompanyBankDetail>();
                 }
 
-                // Step 4: resolve missing HSN codes from the stock item master
+                // Resolve missing HSN codes from the stock item master
                 var hsnMaster = await HsnService.GetHsnMasterAsync(companyName);
                 LogService.Log($"[TaxInvoiceBulk] HSN master loaded: {hsnMaster.Count} item(s).");
 
