@@ -74,13 +74,7 @@ namespace Welnovel.Services
                     date = parsed;
 
                 string vchType = v.SelectSingleNode("VOUCHERTYPENAME")?.InnerText?.Trim() ?? "";
-                // This is a substring test, so any type name that merely contains one of these
-                // words is skipped as well.
-                if (vchType.IndexOf("Proforma", StringComparison.OrdinalIgnoreCase) >= 0
-                    || vchType.IndexOf("Perfoma", StringComparison.OrdinalIgnoreCase) >= 0
-                    || vchType.IndexOf("Performa", StringComparison.OrdinalIgnoreCase) >= 0
-                    || vchType.IndexOf("Optional", StringComparison.OrdinalIgnoreCase) >= 0)
-                    continue;
+                if (IsProformaOrOptional(vchType)) continue;
 
                 string vchNo = v.SelectSingleNode("VOUCHERNUMBER")?.InnerText?.Trim() ?? "";
 
@@ -142,6 +136,17 @@ namespace Welnovel.Services
         }
 
         /// <summary>
+        /// Proforma and optional vouchers post to no ledger, so both parsers skip them. This is a
+        /// substring test, so any type name that merely contains one of these words is skipped as
+        /// well.
+        /// </summary>
+        private static bool IsProformaOrOptional(string type)
+            => type.IndexOf("Proforma", StringComparison.OrdinalIgnoreCase) >= 0
+               || type.IndexOf("Perfoma", StringComparison.OrdinalIgnoreCase) >= 0
+               || type.IndexOf("Performa", StringComparison.OrdinalIgnoreCase) >= 0
+               || type.IndexOf("Optional", StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>
         /// Reads the debit/credit side from ISDEEMEDPOSITIVE. A missing element falls
         /// back on the sign convention (negative amount = debited).
         /// </summary>
@@ -176,10 +181,7 @@ namespace Welnovel.Services
             foreach (XmlNode v in vouchers)
             {
                 string type = v.SelectSingleNode("VOUCHERTYPENAME")?.InnerText?.Trim() ?? "";
-                if (type.IndexOf("Proforma", StringComparison.OrdinalIgnoreCase) >= 0
-                    || type.IndexOf("Perfoma", StringComparison.OrdinalIgnoreCase) >= 0
-                    || type.IndexOf("Performa", StringComparison.OrdinalIgnoreCase) >= 0
-                    || type.IndexOf("Optional", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                if (IsProformaOrOptional(type)) continue;
 
                 DateTime? date = null;
                 XmlNode dtNode = v.SelectSingleNode("DATE");
